@@ -38,6 +38,13 @@ public sealed class RecipeExecutionException : AddonGatewayException
 {
     public string ProviderId { get; }
     public string StepName { get; }
+
+    public RecipeExecutionException(string providerId, string stepName, string message)
+        : base($"Recipe '{providerId}' step '{stepName}' failed: {message}")
+    {
+        ProviderId = providerId;
+        StepName = stepName;
+    }
 }
 
 /// <summary>

@@ -17,6 +17,7 @@ using AddonGateway.UI.Common;
 using AddonGateway.UI.Controllers;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using LicenseManager = AddonGateway.Core.Licensing.LicenseManager;
 
 namespace AddonGateway.UI.ViewModels;
 

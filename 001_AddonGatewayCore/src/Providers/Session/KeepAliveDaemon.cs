@@ -178,9 +178,9 @@ public sealed class KeepAliveDaemon : IDisposable, IAsyncDisposable, IHostedServ
     {
         try
         {
-            // ignoreExpiration is false, so sessions the storage sees as expired count as absent
-            // and are skipped without raising OnSessionExpired.
-            var session = await _sessionStorage.LoadSessionAsync(recipe.ProviderId, ignoreExpiration: false, cancellationToken).ConfigureAwait(false);
+            // The cached session is used (forceReload is false); a missing session is skipped
+            // without raising OnSessionExpired.
+            var session = await _sessionStorage.LoadSessionAsync(recipe.ProviderId, forceReload: false, cancellationToken).ConfigureAwait(false);
             
             if (session is null || !session.HasCredentials)
             {
