@@ -40,7 +40,6 @@ Console.WriteLine($"[CONFIG] {configPath}. Press Ctrl+C to stop.");
 await host.WaitForShutdownAsync();
 await keepAliveDaemon.StopAsync();
 await orchestrator.StopAsync();
-await licenseManager.DisposeAsync();
 
 // The first config.json in the output folder or any folder above it, as the dashboard finds it.
 static string ResolveConfigPath()

@@ -1,7 +1,10 @@
 using AddonGateway.Core.Licensing;
 using AddonGateway.Core.Licensing.Models;
 using Microsoft.Extensions.Configuration;
+using AddonGateway.Core.Providers;
+using AddonGateway.Core.Providers.Session;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace AddonGateway.Core.Tests;
 
@@ -11,7 +14,7 @@ namespace AddonGateway.Core.Tests;
 /// </summary>
 internal static class TestServices
 {
-    public static ServiceProvider Build(IDictionary<string, string?>? settings = null)
+    public static ServiceProvider Build(IDictionary<string, string?>? settings = null, string? directory = null)
     {
         var values = new Dictionary<string, string?>
         {
@@ -26,7 +29,16 @@ internal static class TestServices
         }
 
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
-        return new ServiceCollection().AddAddonGatewayCore(configuration).BuildServiceProvider();
+        var services = new ServiceCollection().AddAddonGatewayCore(configuration);
+        if (directory is not null)
+        {
+            // The same classes, kept in the test's own folder instead of the output folder.
+            services.AddSingleton(sp => new ProviderRecipeRegistry(sp.GetRequiredService<ILogger<ProviderRecipeRegistry>>(), Path.Combine(directory, "providers")));
+            services.AddSingleton(sp => Create<SessionStorage>(sp, Path.Combine(directory, "sessions")));
+            services.AddSingleton(sp => Create<LicenseManager>(sp, directory));
+        }
+
+        return services.BuildServiceProvider();
     }
 
     /// <summary>
@@ -34,6 +46,15 @@ internal static class TestServices
     /// </summary>
     public static T Create<T>(IServiceProvider services, string directory) =>
         ActivatorUtilities.CreateInstance<T>(services, directory);
+
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     public static string TempDir() => Directory.CreateTempSubdirectory("addon-gateway").FullName;
 

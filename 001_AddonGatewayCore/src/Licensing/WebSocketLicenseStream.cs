@@ -223,6 +223,9 @@ public sealed class WebSocketLicenseStream : IAsyncDisposable, IDisposable
     {
         await StopAsync().ConfigureAwait(false);
         _cts?.Dispose();
+        // LicenseManager and the DI container both dispose this stream; a second stop must not
+        // cancel the disposed source.
+        _cts = null;
     }
 
     public void Dispose()
@@ -230,5 +233,6 @@ public sealed class WebSocketLicenseStream : IAsyncDisposable, IDisposable
         // This blocks on the async stop. It may wait up to the 2-second cap.
         StopAsync().GetAwaiter().GetResult();
         _cts?.Dispose();
+        _cts = null;
     }
 }
