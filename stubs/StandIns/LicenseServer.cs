@@ -1,6 +1,7 @@
 // Stand-in for the licence server, which can't be had here. It always refuses: every HWID is
 // unregistered, and the push stream sends LICENSE_SUSPENDED. Kestrel's Date header on every
 // response is what TrustedTimeProvider reads as trusted time.
+using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -11,6 +12,11 @@ public static class LicenseServer
 {
     public static void Map(WebApplication app)
     {
+        // The licence portal page the dashboard opens (MainViewModel.OpenPortal); nothing can be bought here.
+        app.MapGet("/", (string? hwid) => Results.Content(
+            $"<html><body><h1>Portal Lisensi</h1><p>HWID {WebUtility.HtmlEncode(hwid)} belum terdaftar. Pembelian lisensi tidak tersedia.</p></body></html>",
+            "text/html"));
+
         app.MapGet("/api/v1/client/verify", (string? hwid) => Results.Json(new
         {
             registered = false,
