@@ -28,7 +28,6 @@ keepAliveDaemon.OnBalanceUpdated += (providerId, balance) => Console.WriteLine($
 await licenseManager.InitializeAsync();
 Console.WriteLine($"[LICENSE] {licenseManager.CurrentStatus.Status}: {licenseManager.CurrentStatus.Message}");
 
-recipeRegistry.Reload();
 await orchestrator.StartAsync();
 foreach (var recipe in recipeRegistry.GetAllRecipes())
 {

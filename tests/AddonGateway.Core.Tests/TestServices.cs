@@ -1,8 +1,8 @@
 using AddonGateway.Core.Licensing;
 using AddonGateway.Core.Licensing.Models;
-using Microsoft.Extensions.Configuration;
 using AddonGateway.Core.Providers;
 using AddonGateway.Core.Providers.Session;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
