@@ -95,14 +95,16 @@ public partial class App : Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host is not null)
         {
             try
             {
                 // Stop and dispose errors are swallowed so shutdown always reaches base.OnExit.
-                await _host.StopAsync();
+                // The stop is waited for here, since the dispatcher runs no continuation once the
+                // application exits.
+                _host.StopAsync().GetAwaiter().GetResult();
                 _host.Dispose();
             }
             catch

@@ -47,6 +47,9 @@ public class EngineRulesTests
         var plain = _evaluator.ExtractMappings(json, mapping);
         Assert.Equal(["price", "sn"], plain.Keys.Order());
         Assert.Empty(_evaluator.ExtractMappings("<html>", mapping));
+
+        var stamp = _evaluator.ExtractMappings("""{"data":{"time":"2026-12-13T10:00:00+07:00"}}""", new Dictionary<string, string> { ["time"] = "data.time" });
+        Assert.Equal("2026-12-13T10:00:00+07:00", stamp["time"]);
     }
 
     [Fact]

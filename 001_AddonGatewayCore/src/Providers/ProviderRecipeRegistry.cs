@@ -19,7 +19,7 @@ public sealed class ProviderRecipeRegistry
     /// Keyed by ProviderId ignoring case; two files with the same id leave only the one loaded
     /// later.
     /// </summary>
-    private readonly ConcurrentDictionary<string, WebRecipeConfig> _recipes = new(StringComparer.OrdinalIgnoreCase);
+    private volatile ConcurrentDictionary<string, WebRecipeConfig> _recipes = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Initializes a new instance of the <see cref="ProviderRecipeRegistry"/> class.
@@ -91,13 +91,14 @@ public sealed class ProviderRecipeRegistry
     /// </summary>
     public void Reload()
     {
-        // Clearing before rereading lets concurrent readers see an empty or partly filled registry
-        // for the duration of the reload.
-        _recipes.Clear();
+        // Recipes are read into a new dictionary that replaces the old one at the end, so
+        // concurrent readers keep the previous set for the duration of the reload.
+        var recipes = new ConcurrentDictionary<string, WebRecipeConfig>(StringComparer.OrdinalIgnoreCase);
 
         if (!Directory.Exists(_recipesDirectory))
         {
             _logger.LogWarning("Recipes directory '{Dir}' does not exist.", _recipesDirectory);
+            _recipes = recipes;
             return;
         }
 
@@ -115,7 +116,7 @@ public sealed class ProviderRecipeRegistry
                 // entry.
                 if (recipe is not null && !string.IsNullOrWhiteSpace(recipe.ProviderId))
                 {
-                    _recipes[recipe.ProviderId] = recipe;
+                    recipes[recipe.ProviderId] = recipe;
                     _logger.LogInformation("Loaded provider recipe: {ProviderId} ({ProviderName}) from {FileName}", 
                         recipe.ProviderId, recipe.ProviderName, Path.GetFileName(file));
                 }
@@ -126,6 +127,8 @@ public sealed class ProviderRecipeRegistry
                 _logger.LogError(ex, "Failed to load recipe file: {FilePath}", file);
             }
         }
+
+        _recipes = recipes;
     }
 
     private static string ResolveDefaultRecipesDirectory()

@@ -66,7 +66,9 @@ public sealed class LocalHttpListener : IAsyncDisposable, IDisposable
             return Task.CompletedTask;
         }
 
-        // Linked so that either the caller's token or StopAsync cancels the accept loop.
+        // Linked so that either the caller's token or StopAsync cancels the accept loop. The
+        // previous run's source is disposed first, which releases its link to that caller's token.
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _httpListener = new HttpListener();
 
@@ -86,6 +88,9 @@ public sealed class LocalHttpListener : IAsyncDisposable, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to start LocalHttpListener on prefix {Prefix}", prefix);
+            _httpListener.Close();
+            _httpListener = null;
+            _cts.Dispose();
             throw;
         }
 

@@ -38,10 +38,9 @@ public sealed class TrayIconService : IDisposable
         var exitItem = new ToolStripMenuItem("Keluar / Exit");
         exitItem.Click += (_, _) =>
         {
-            // Hides the icon before shutdown so it does not linger in the tray after the process
-            // ends.
-            _notifyIcon.Visible = false;
-            System.Windows.Application.Current.Shutdown();
+            // Closing the window runs its closing confirmation, whose cancel is honoured; the
+            // window disposes this icon when the close goes ahead, so it does not linger.
+            _mainWindow.Close();
         };
 
         contextMenu.Items.Add(openItem);

@@ -295,7 +295,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     private async Task UpdateBalanceForSelectedRecipeAsync(WebRecipeConfig recipe)
     {
-        // Set before the awaits so the user sees progress. Every exit path below overwrites it.
+        // Set before the awaits so the user sees progress. Every exit path below overwrites it
+        // while this provider stays selected.
         LiveBalanceText = "Memeriksa...";
         AddLog($"[SALDO] Memeriksa saldo {recipe.ProviderName}...");
 
@@ -304,20 +305,32 @@ public sealed class MainViewModel : INotifyPropertyChanged
         // called.
         if (session is null || !session.HasCredentials)
         {
-            LiveBalanceText = "Belum Login";
+            if (SelectedRecipe?.ProviderId == recipe.ProviderId)
+            {
+                LiveBalanceText = "Belum Login";
+            }
             AddLog($"[SALDO] Sesi {recipe.ProviderName} belum login. Klik tombol Login Webview.");
             return;
         }
 
         var result = await _providerEngine.GetBalanceAsync(recipe, session);
+        // A check that ends after another provider was selected only logs, so the display keeps
+        // the selected provider's state.
+        var isSelected = SelectedRecipe?.ProviderId == recipe.ProviderId;
         if (result.IsSuccess)
         {
-            LiveBalanceText = $"Rp {result.Value}";
+            if (isSelected)
+            {
+                LiveBalanceText = $"Rp {result.Value}";
+            }
             AddLog($"[SALDO] Saldo {recipe.ProviderName}: Rp {result.Value}");
         }
         else
         {
-            LiveBalanceText = "Gagal Cek";
+            if (isSelected)
+            {
+                LiveBalanceText = "Gagal Cek";
+            }
             AddLog($"[SALDO] Gagal cek saldo: {result.Error}");
         }
     }

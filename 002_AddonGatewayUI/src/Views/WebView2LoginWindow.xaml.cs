@@ -15,6 +15,12 @@ public partial class WebView2LoginWindow : Window
     private readonly SessionStorage _sessionStorage;
     private bool _sessionCaptured;
 
+    /// <summary>
+    /// The cookies ("name=value") held when a login page last finished loading. They were set
+    /// before the login, so they alone do not make a session.
+    /// </summary>
+    private HashSet<string> _preLoginCookies = new();
+
     public SessionState? CapturedSession { get; private set; }
 
     public WebView2LoginWindow(WebRecipeConfig recipe, SessionStorage sessionStorage)
@@ -76,6 +82,12 @@ public partial class WebView2LoginWindow : Window
         {
             await TryCaptureSessionAsync();
         }
+        else if (BrowserView.CoreWebView2 != null)
+        {
+            var searchUrl = string.IsNullOrEmpty(_recipe.BaseUrl) ? _recipe.LoginUrl : _recipe.BaseUrl;
+            var cookies = await BrowserView.CoreWebView2.CookieManager.GetCookiesAsync(searchUrl);
+            _preLoginCookies = cookies.Select(c => $"{c.Name}={c.Value}").ToHashSet();
+        }
     }
 
     private async Task TryCaptureSessionAsync()
@@ -83,6 +95,9 @@ public partial class WebView2LoginWindow : Window
         // CoreWebView2 stays null until EnsureCoreWebView2Async completes, e.g. if the manual
         // button is clicked early.
         if (_sessionCaptured || BrowserView.CoreWebView2 == null) return;
+        // Set before the first await, so SourceChanged, NavigationCompleted or the button starting
+        // another capture meanwhile returns early and cannot save again or close twice.
+        _sessionCaptured = true;
 
         try
         {
@@ -144,13 +159,13 @@ public partial class WebView2LoginWindow : Window
                 });
             }
 
-            // With no cookies and a blank token nothing is saved, and the flag stays false so a
-            // later navigation or the button can retry.
-            if (serializableCookies.Count > 0 || !string.IsNullOrWhiteSpace(authToken))
+            // Only a token or a cookie that the login page did not already hold counts as a
+            // session. Without one nothing is saved, and the flag is cleared so a later navigation
+            // or the button can retry.
+            _sessionCaptured = !string.IsNullOrWhiteSpace(authToken) ||
+                serializableCookies.Any(c => !_preLoginCookies.Contains($"{c.Name}={c.Value}"));
+            if (_sessionCaptured)
             {
-                // Set before the awaits below, so SourceChanged or NavigationCompleted firing
-                // during save or delay returns early and cannot start a second capture.
-                _sessionCaptured = true;
                 CapturedSession = new SessionState
                 {
                     ProviderId = _recipe.ProviderId,
@@ -172,6 +187,8 @@ public partial class WebView2LoginWindow : Window
         }
         catch (Exception ex)
         {
+            // A failed read or save clears the flag, so a later navigation or the button can retry.
+            _sessionCaptured = false;
             TxtStatus.Text = "Error ekstraksi sesi: " + ex.Message;
         }
     }

@@ -20,14 +20,24 @@ public sealed class ResponseEvaluator
 
         try
         {
-            var root = JToken.Parse(responseJson);
+            // Dates are left unparsed, so a timestamp string keeps its original text and offset.
+            using var reader = new JsonTextReader(new StringReader(responseJson)) { DateParseHandling = DateParseHandling.None };
+            var root = JToken.ReadFrom(reader);
 
-            // Later mappings overwrite earlier ones with the same key, and paths that select
-            // nothing or JSON null are left out of the results.
+            // Later mappings overwrite earlier ones with the same key. Paths that select nothing
+            // or JSON null, are malformed or select several tokens are left out of the results.
             foreach (var (key, jsonPath) in responseMapping)
             {
                 var normalizedPath = NormalizeJsonPath(jsonPath);
-                var extractedToken = root.SelectToken(normalizedPath);
+                JToken? extractedToken;
+                try
+                {
+                    extractedToken = root.SelectToken(normalizedPath);
+                }
+                catch (JsonException)
+                {
+                    continue;
+                }
 
                 if (extractedToken != null && extractedToken.Type != JTokenType.Null)
                 {

@@ -60,9 +60,8 @@ public sealed class SessionState
 
                 if (sc.Expires.HasValue)
                 {
-                    // DateTime drops the offset, so the expiry is read with whatever Kind the
-                    // conversion gives, not as the stored offset.
-                    cookie.Expires = sc.Expires.Value.DateTime;
+                    // The expiry is taken as UTC, so the stored offset is kept.
+                    cookie.Expires = sc.Expires.Value.UtcDateTime;
                 }
 
                 // A valid targetUri ties every cookie to that URI; without one, cookies with no
