@@ -121,10 +121,10 @@ public partial class App : Application
     /// </summary>
     private static string ResolveConfigPath()
     {
-        var outputDir = Path.Combine(AppContext.BaseDirectory, "config.json");
-        if (File.Exists(outputDir))
+        var outputPath = Path.Combine(AppContext.BaseDirectory, "config.json");
+        if (File.Exists(outputPath))
         {
-            return outputDir;
+            return outputPath;
         }
 
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
@@ -139,6 +139,6 @@ public partial class App : Application
             dir = dir.Parent;
         }
 
-        return outputDir;
+        return outputPath;
     }
 }

@@ -55,12 +55,12 @@ public sealed class ProviderRecipeRegistry
 
     /// <summary>
     /// Scans an incoming raw command string against all registered provider patterns,
-    /// returning the first provider match along with the parsed {RensavoTransactionRequest}.
+    /// returning the first provider match along with the parsed <see cref="RensavoTransactionRequest"/>.
     /// </summary>
     /// <param name="rawCommand">The raw incoming command string (e.g. "DGPLN PLN 200000 idpel RE12345678" or "DGMS.SET.ID_IMEI.IMEI_PONSEL").</param>
-    /// <param name="parser">The {RensavoParser} instance to use for matching.</param>
+    /// <param name="parser">The <see cref="RensavoParser"/> instance to use for matching.</param>
     /// <param name="clientIp">The IP address of the client (e.g. "127.0.0.1").</param>
-    /// <returns>A tuple containing the matched {WebRecipeConfig} and parsed transaction request, or null for both if no match is found.</returns>
+    /// <returns>A tuple containing the matched <see cref="WebRecipeConfig"/> and parsed transaction request, or null for both if no match is found.</returns>
     public (WebRecipeConfig? Recipe, RensavoTransactionRequest? Request) MatchCommand(string rawCommand, RensavoParser parser, string clientIp = "127.0.0.1")
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(rawCommand);

@@ -8,8 +8,8 @@ namespace AddonGateway.Core.Server;
 
 /// <summary>
 /// Regex-based parser for RensaVo input strings.
-/// Converts raw RensaVo commands (e.g. "DGPLN PLN 200000 idpel RE12345678") into structured {RensavoTransactionRequest} DTOs
-/// by evaluating the configured patterns. Caches compiled {Regex} instances so repeated patterns are not recompiled.
+/// Converts raw RensaVo commands (e.g. "DGPLN PLN 200000 idpel RE12345678") into structured <see cref="RensavoTransactionRequest"/> DTOs
+/// by evaluating the configured patterns. Caches compiled <see cref="Regex"/> instances so repeated patterns are not recompiled.
 /// </summary>
 public sealed class RensavoParser
 {
@@ -21,7 +21,7 @@ public sealed class RensavoParser
     private readonly ConcurrentDictionary<string, Regex> _regexCache = new(StringComparer.Ordinal);
 
     /// <summary>
-    /// Initializes a new instance of the {RensavoParser} class with telemetry logging.
+    /// Initializes a new instance of the <see cref="RensavoParser"/> class with telemetry logging.
     /// </summary>
     /// <param name="logger">Logger instance for tracking parsing outcomes.</param>
     public RensavoParser(ILogger<RensavoParser> logger)
@@ -32,12 +32,12 @@ public sealed class RensavoParser
     /// <summary>
     /// Parses the raw RensaVo command string using the specified regex pattern template.
     /// Populates the standard properties (CommandType, Destination, Nominal, RefId, Method)
-    /// and stores all named capture groups in the {RensavoTransactionRequest.Parameters} dictionary.
+    /// and stores all named capture groups in the <see cref="RensavoTransactionRequest.Parameters"/> dictionary.
     /// </summary>
     /// <param name="rawCommand">The raw incoming command string from RensaVo (e.g. "DGPLN PLN 200000 idpel RE12345678").</param>
     /// <param name="pattern">The business provider's regex pattern with named capture groups.</param>
     /// <param name="clientIp">The IP address of the connecting client or RensaVo server instance.</param>
-    /// <returns>A Result containing the populated {RensavoTransactionRequest} on success, or a structured failure message.</returns>
+    /// <returns>A Result containing the populated <see cref="RensavoTransactionRequest"/> on success, or a structured failure message.</returns>
     public Result<RensavoTransactionRequest> Parse(string rawCommand, string pattern, string clientIp = "127.0.0.1")
     {
         if (string.IsNullOrWhiteSpace(rawCommand))
@@ -106,7 +106,7 @@ public sealed class RensavoParser
     /// <param name="rawCommand">The raw incoming RensaVo command string.</param>
     /// <param name="patterns">Collection of candidate regex patterns to evaluate in order.</param>
     /// <param name="clientIp">The IP address of the client.</param>
-    /// <returns>A Result containing the populated {RensavoTransactionRequest} of the first matching pattern.</returns>
+    /// <returns>A Result containing the populated <see cref="RensavoTransactionRequest"/> of the first matching pattern.</returns>
     public Result<RensavoTransactionRequest> ParseFirstMatching(string rawCommand, IEnumerable<string> patterns, string clientIp = "127.0.0.1")
     {
         if (string.IsNullOrWhiteSpace(rawCommand))

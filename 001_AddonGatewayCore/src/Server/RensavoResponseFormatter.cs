@@ -17,7 +17,7 @@ public sealed class RensavoResponseFormatter
     /// and flattened/dotted JSON response fields.
     /// </summary>
     /// <param name="template">The response template configured in JSON Recipe (e.g. "{refid} SUKSES SN:{sn}").</param>
-    /// <param name="request">The original {RensavoTransactionRequest}.</param>
+    /// <param name="request">The original <see cref="RensavoTransactionRequest"/>.</param>
     /// <param name="responseData">Flattened dictionary of JSON response fields returned by the upstream API.</param>
     /// <returns>The formatted RensaVo string.</returns>
     public string Format(string template, RensavoTransactionRequest request, IDictionary<string, string>? responseData = null)

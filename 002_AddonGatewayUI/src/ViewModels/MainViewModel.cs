@@ -522,7 +522,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             // line.
             if (result.Status == LicenseStatus.Suspended)
             {
-                AddLog($"[LISENSI] PERINGATAN: Status lisensi DITANGGUHKAN (SUSPENDED). Transaksi diblokir.");
+                AddLog("[LISENSI] PERINGATAN: Status lisensi DITANGGUHKAN (SUSPENDED). Transaksi diblokir.");
             }
             else if (result.IsActive)
             {
@@ -555,7 +555,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         }
         else
         {
-            LicenseBadgeText = $"{result.Status.ToString().ToUpperInvariant()}";
+            LicenseBadgeText = result.Status.ToString().ToUpperInvariant();
             LicenseBadgeColor = "#EF4444";
         }
     }

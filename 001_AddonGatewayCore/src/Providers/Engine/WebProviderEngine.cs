@@ -302,12 +302,10 @@ public sealed class WebProviderEngine : IProviderEngine
             AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
         };
 
-        var client = new HttpClient(handler)
+        return new HttpClient(handler)
         {
             Timeout = TimeSpan.FromSeconds(30)
         };
-
-        return client;
     }
 
     /// <summary>
